@@ -1,3 +1,4 @@
+using par = ZenvoNex.MocapDefinitions;
 using System;
 using System.IO;
 using System.Collections.Generic;

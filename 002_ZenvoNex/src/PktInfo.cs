@@ -1,3 +1,4 @@
+using par = ZenvoNex.MocapDefinitions;
 namespace ZenvoNex
 {
     /// <summary>
