@@ -166,7 +166,7 @@ namespace Tests
         public void GetLocalIpListsThisMachinesIPv4Addresses()
         {
             IEnumerable<string> expected = NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus != OperationalStatus.Down)
+                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && (n.OperationalStatus == OperationalStatus.Up || n.OperationalStatus == OperationalStatus.Unknown))
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses.Select(a => a.Address))
                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))
                 .Select(a => a.ToString());

@@ -161,9 +161,8 @@ namespace COSXML
             {
                 using (response)
                 {
-                    string xml = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                    Log("{0} {1}: {2}", (int)response.StatusCode, response.StatusDescription, xml);
-                    XElement error = XElement.Parse(xml);
+                    XElement error = XElement.Parse(new StreamReader(response.GetResponseStream()).ReadToEnd());
+                    Log("{0} {1}: {2}", (int)response.StatusCode, response.StatusDescription, (string)error.Element("Code"));
                     throw new CosServerException((int)response.StatusCode, (string)error.Element("Code"), (string)error.Element("Message"));
                 }
             }
