@@ -54,16 +54,7 @@ namespace Tests
 
             public _MotionData_[] Motion(Func<_MotionData_[], bool> until)
             {
-                _MotionData_[] md = { new _MotionData_(23), new _MotionData_(20), new _MotionData_(20) };
-                for (int i = 0; i < 300; i++, Thread.Sleep(10))
-                {
-                    dataRead.GetMotionData(ref md[0], ref md[1], ref md[2]);
-                    if (until(md))
-                    {
-                        break;
-                    }
-                }
-                return md;
+                return DataReadTests.Motion(dataRead, until);
             }
 
             public float[] InitialNode(int part, int node)
@@ -78,6 +69,23 @@ namespace Tests
                 dataRead.DisConnect();
                 peer.Close();
             }
+        }
+
+        /// <summary>
+        /// Body, right and left hand from GetMotionData, read again until they pass or 3 s are up.
+        /// </summary>
+        private static _MotionData_[] Motion(DataRead dataRead, Func<_MotionData_[], bool> until)
+        {
+            _MotionData_[] md = { new _MotionData_(23), new _MotionData_(20), new _MotionData_(20) };
+            for (int i = 0; i < 300; i++, Thread.Sleep(10))
+            {
+                dataRead.GetMotionData(ref md[0], ref md[1], ref md[2]);
+                if (until(md))
+                {
+                    break;
+                }
+            }
+            return md;
         }
 
         private static void Near(double[] expected, float[] actual)
@@ -121,12 +129,7 @@ namespace Tests
             {
                 Assert.True(dataRead.Connect("127.0.0.1", port, "127.0.0.1", 0));
                 Assert.False(dataRead.Connect("127.0.0.1", port, "127.0.0.1", 0));
-                _MotionData_ body = new _MotionData_(23), rHand = new _MotionData_(20), lHand = new _MotionData_(20);
-                for (int i = 0; i < 300 && rHand.frequency != 20; i++, Thread.Sleep(10))
-                {
-                    dataRead.GetMotionData(ref body, ref rHand, ref lHand);
-                }
-                Assert.Equal(20, rHand.frequency);
+                Assert.Equal(20, Motion(dataRead, md => md[1].frequency == 20)[1].frequency);
                 Assert.True(dataRead.GetRecvInitialPosition(out float[][] poseBody, out float[][] poseRHand, out float[][] poseLHand));
                 Assert.All(poseBody, node => Assert.Equal(new float[3], node));
                 for (int i = 0; i < 20; i++)

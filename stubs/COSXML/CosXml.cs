@@ -162,8 +162,9 @@ namespace COSXML
                 using (response)
                 {
                     XElement error = XElement.Parse(new StreamReader(response.GetResponseStream()).ReadToEnd());
-                    Log("{0} {1}: {2}", (int)response.StatusCode, response.StatusDescription, (string)error.Element("Code"));
-                    throw new CosServerException((int)response.StatusCode, (string)error.Element("Code"), (string)error.Element("Message"));
+                    string code = (string)error.Element("Code");
+                    Log("{0} {1}: {2}", (int)response.StatusCode, response.StatusDescription, code);
+                    throw new CosServerException((int)response.StatusCode, code, (string)error.Element("Message"));
                 }
             }
             catch (WebException e)
