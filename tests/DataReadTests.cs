@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -242,15 +243,58 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void RootIsNotScaledWhenTheServersPoseHasNoHeight()
+        // The root keeps the server's scale when the server's pose has no height, or when the
+        // model's pose is of the hands alone.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void RootIsNotScaledWithoutBothHeights(bool flatServerPose)
         {
-            List<double[]> flat = Body.pose.Select(node => new[] { node[0], node[1], 0.0 }).ToList();
-            using (Session session = new Session(enum_DataSource.DS_Body, flat))
+            List<double[]> pose = Body.pose.Select(node => new[] { node[0], node[1], flatServerPose ? 0.0 : node[2] }).ToList();
+            using (Session session = new Session(enum_DataSource.DS_Body, pose))
             {
-                session.dataRead.SetInitialPosition(_WorldSpace_.WS_Geo, BodyPose(1, 2, 0.49f), null, null);
+                session.dataRead.SetInitialPosition(_WorldSpace_.WS_Geo, flatServerPose ? BodyPose(1, 2, 0.49f) : null, null, flatServerPose ? null : HandPose(1));
                 session.Send(Server.FramePacket(1, 7, Body.frames[3]));
                 Near(new[] { 0, 0.06, 1.01 }, session.Motion(md => md[0].frameIndex == 7)[0].rootPosition);
+            }
+        }
+
+        /// <summary>
+        /// Run as "mono Tests.exe port": a caller that takes a body frame from the server on that
+        /// port and returns without DisConnect.
+        /// </summary>
+        private static void Main(string[] args)
+        {
+            DataRead dataRead = new DataRead(enum_DataSource.DS_Body);
+            dataRead.Connect("127.0.0.1", ushort.Parse(args[0]), "127.0.0.1", 0);
+            Console.WriteLine(Motion(dataRead, md => md[0].frameIndex > 0)[0].frameIndex);
+        }
+
+        [Fact]
+        public void ACallerThatNeverDisConnectsCanExit()
+        {
+            Server server = Server.Load("body.txt");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "Tests.exe " + server.Start(0))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            };
+            using (Process process = Process.Start(start))
+            {
+                try
+                {
+                    Assert.True(process.WaitForExit(10000));
+                    Assert.NotEqual("0", process.StandardOutput.ReadToEnd().Trim());
+                }
+                finally
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
+                    server.Stop();
+                }
             }
         }
 

@@ -16,6 +16,7 @@ namespace ZenvoNex
         private Thread recvThread;
         private bool isRecvThreadOk = false;     //线程退出标志
         private bool isOpen = false;
+        private bool isSendOk = false;
 
         //定义委托
         public delegate void BytesReceivedEventHandler(
@@ -128,16 +129,17 @@ namespace ZenvoNex
             }
 
             // Sends are serialized because each one replaces sendDone. Send returns only after
-            // SendCallback has fired.
+            // SendCallback has fired, with whether EndSend completed the send.
             lock (obj1)
             {
                 sendDoneInitial();
+                isSendOk = false;
                 UDP.udpClient.BeginSend(sendBytes, sendBytes.Length, ipEndPoint_dst, new AsyncCallback(SendCallback), UDP);
                 sendDone.WaitOne();
 
             }
 
-            return true;
+            return isSendOk;
 
         }
 
@@ -242,6 +244,15 @@ namespace ZenvoNex
         private void SendCallback(IAsyncResult iar)
         {
             UdpState udpState = iar.AsyncState as UdpState;
+            try
+            {
+                udpState.udpClient.EndSend(iar);
+                isSendOk = true;
+            }
+            catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
+            {
+                // The send failed, so Send returns false.
+            }
             sendDone.Set();
         }
 

@@ -126,8 +126,8 @@ namespace ZenvoNex
         }
         /// <summary>
         /// Binds to the first local address on a port the system picks, then sends the connect
-        /// command; the socket is closed again if the command cannot be built. Returns false
-        /// without changes when already open.
+        /// command; the socket is closed again if the command cannot be built or sent. Returns
+        /// false without changes when already open.
         /// </summary>
         public bool Connect(string dst_ip, UInt16 dst_port)
         {
@@ -449,6 +449,7 @@ namespace ZenvoNex
                     par.MotionData md_b = new par.MotionData(NODES_BODY);
                     par.MotionData md_rh = new par.MotionData(NODES_HAND);
                     par.MotionData md_lh = new par.MotionData(NODES_HAND);
+                    // A background thread, so a caller that never calls DisConnect can still exit.
                     new Thread(() =>
                     {
                         // The worker exits once DisConnect clears __isOpen; Connect resets
@@ -512,7 +513,7 @@ namespace ZenvoNex
                                 }// Bytes2MotionData(ret)
                             }//__isUpdate
                         }//while(__isOpen && __isReceivedFirstFrame)
-                    }).Start();
+                    }) { IsBackground = true }.Start();
                 }// !__isReceivedFirstFrame
             }//recvLen > 0
         }
@@ -599,9 +600,9 @@ namespace ZenvoNex
                     double ratio = 1;
                     // The scale reference is the vertical (index 2) distance between body nodes 0
                     // and 4 in the server's initial pose; below 0.00001 the ratio stays 1 to avoid
-                    // dividing by near zero.
+                    // dividing by near zero, and so it does while the user has set no body pose.
                     double authorityLen = Math.Abs(__InitialInfo.InitialPositionBody_Recv_Geo[0][2] - __InitialInfo.InitialPositionBody_Recv_Geo[4][2]);
-                    if (authorityLen > 0.00001)
+                    if (authorityLen > 0.00001 && __InitialInfo.modelType == enum_ModelType.NUT_BODY)
                     {
                         // Ratio is the same distance in the user's pose over the server's; e.g.
                         // 0.9 / 1.0 = 0.9 scales the root position by 0.9. Only node 0 (the root)
@@ -656,8 +657,7 @@ namespace ZenvoNex
             byte[] buffer = PktInfo.GetCommand(PktInfo.enum_CMD.CMD_CONNECT, dataSource);
             if (buffer.Length != 0)
             {
-                __udp.Send(__InitialInfo.dst_ip, __InitialInfo.dst_port, buffer);
-                return true;
+                return __udp.Send(__InitialInfo.dst_ip, __InitialInfo.dst_port, buffer);
             }
             return false;
         }
@@ -667,8 +667,7 @@ namespace ZenvoNex
 
             if (buffer.Length != 0)
             {
-                __udp.Send(__InitialInfo.dst_ip, __InitialInfo.dst_port, buffer);
-                return true;
+                return __udp.Send(__InitialInfo.dst_ip, __InitialInfo.dst_port, buffer);
             }
             return false;
         }
@@ -677,8 +676,7 @@ namespace ZenvoNex
             byte[] buffer = PktInfo.GetCommand(PktInfo.enum_CMD.CMD_DISCONNECT, dataSource);
             if (buffer.Length != 0)
             {
-                __udp.Send(__InitialInfo.dst_ip, __InitialInfo.dst_port, buffer);
-                return true;
+                return __udp.Send(__InitialInfo.dst_ip, __InitialInfo.dst_port, buffer);
             }
             return false;
         }
