@@ -285,6 +285,7 @@ namespace Tests
                 try
                 {
                     Assert.True(process.WaitForExit(10000));
+                    Assert.Equal(0, process.ExitCode);
                     Assert.NotEqual("0", process.StandardOutput.ReadToEnd().Trim());
                 }
                 finally

@@ -119,7 +119,9 @@ namespace ZenvoNex
         }
         ~DataRead()
         {
-            if (__isOpen)
+            // At process exit the socket may be finalized already and the send's callback no
+            // longer runs, so a DisConnect from here would crash or hang.
+            if (__isOpen && !Environment.HasShutdownStarted)
             {
                 DisConnect();
             }
