@@ -1,4 +1,3 @@
-using par = ZenvoNex.MocapDefinitions;
 using System;
 using System.IO;
 using System.Collections.Generic;
@@ -96,9 +95,9 @@ namespace ZenvoNex
         private AsyncUdpClass __udp = new AsyncUdpClass();
         private object __lock1 = new object();
 
-        private par.MotionData __MotionData_body = new par.MotionData(NODES_BODY);
-        private par.MotionData __MotionData_rHand = new par.MotionData(NODES_HAND);
-        private par.MotionData __MotionData_lHand = new par.MotionData(NODES_HAND);
+        private MocapDefinitions.MotionData __MotionData_body = new MocapDefinitions.MotionData(NODES_BODY);
+        private MocapDefinitions.MotionData __MotionData_rHand = new MocapDefinitions.MotionData(NODES_HAND);
+        private MocapDefinitions.MotionData __MotionData_lHand = new MocapDefinitions.MotionData(NODES_HAND);
         private object __lock2 = new object();
 
         #endregion-----
@@ -445,12 +444,12 @@ namespace ZenvoNex
                     __isReceivedFirstFrame = true;
                     //Create a working thread
                     CRecvInfo recvInfo = new CRecvInfo();
-                    par.RecvMotionData rmd_b = new par.RecvMotionData(NODES_BODY);
-                    par.RecvMotionData rmd_rh = new par.RecvMotionData(NODES_HAND);
-                    par.RecvMotionData rmd_lh = new par.RecvMotionData(NODES_HAND);
-                    par.MotionData md_b = new par.MotionData(NODES_BODY);
-                    par.MotionData md_rh = new par.MotionData(NODES_HAND);
-                    par.MotionData md_lh = new par.MotionData(NODES_HAND);
+                    MocapDefinitions.RecvMotionData rmd_b = new MocapDefinitions.RecvMotionData(NODES_BODY);
+                    MocapDefinitions.RecvMotionData rmd_rh = new MocapDefinitions.RecvMotionData(NODES_HAND);
+                    MocapDefinitions.RecvMotionData rmd_lh = new MocapDefinitions.RecvMotionData(NODES_HAND);
+                    MocapDefinitions.MotionData md_b = new MocapDefinitions.MotionData(NODES_BODY);
+                    MocapDefinitions.MotionData md_rh = new MocapDefinitions.MotionData(NODES_HAND);
+                    MocapDefinitions.MotionData md_lh = new MocapDefinitions.MotionData(NODES_HAND);
                     // A background thread, so a caller that never calls DisConnect can still exit.
                     new Thread(() =>
                     {
@@ -583,7 +582,7 @@ namespace ZenvoNex
             return 0;
         }
 
-        void DataProcessing(ref par.RecvMotionData rmd_b, ref par.RecvMotionData rmd_rh, ref par.RecvMotionData rmd_lh)
+        void DataProcessing(ref MocapDefinitions.RecvMotionData rmd_b, ref MocapDefinitions.RecvMotionData rmd_rh, ref MocapDefinitions.RecvMotionData rmd_lh)
         {
             // The input initial positions are written by SetInitialPosition on the caller's thread
             // and copied into __InitialInfo here, on the worker thread, the next time a frame is
@@ -1044,7 +1043,7 @@ namespace ZenvoNex
             }
             return true;
         }
-        void DataTransform_ToUseWorldSpace(par.RecvMotionData rmd, ref par.MotionData md,
+        void DataTransform_ToUseWorldSpace(MocapDefinitions.RecvMotionData rmd, ref MocapDefinitions.MotionData md,
              _WorldSpace_ worldSpace, SpaceChange.enum_Face2Axis face2Axis)
         {
             md.isUpdate = rmd.isUpdate;
@@ -1060,7 +1059,7 @@ namespace ZenvoNex
                 Geo2Other(rmd.quat_nb[i], ref md.quaternion[i], worldSpace, face2Axis);
             }
         }
-        void DataTransform_ToOut(par.MotionData md, ref _MotionData_ _md_)
+        void DataTransform_ToOut(MocapDefinitions.MotionData md, ref _MotionData_ _md_)
         {
             _md_.isUpdate = md.isUpdate;
             _md_.frameIndex = md.frameIndex;

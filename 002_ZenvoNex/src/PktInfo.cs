@@ -1,4 +1,3 @@
-using par = ZenvoNex.MocapDefinitions;
 namespace ZenvoNex
 {
     /// <summary>
@@ -245,7 +244,7 @@ namespace ZenvoNex
          *        motionData_lh
          * @return 返回状态标识是否为motion数据
          */
-        public static bool Bytes2MotionData(byte[] bytes, ref par.RecvMotionData motionData_b, ref par.RecvMotionData motionData_rh, ref par.RecvMotionData motionData_lh)
+        public static bool Bytes2MotionData(byte[] bytes, ref MocapDefinitions.RecvMotionData motionData_b, ref MocapDefinitions.RecvMotionData motionData_rh, ref MocapDefinitions.RecvMotionData motionData_lh)
         {
             // 判断是否为motion数据
             if (bytes == null || bytes.Length < (int)enum_Packet.PKT_LEN_MIN)
@@ -294,7 +293,7 @@ namespace ZenvoNex
          *        motionData
          * @return none
          */
-        private static void Bytes2MotionData_Body(byte[] bytes, ref par.RecvMotionData motionData)
+        private static void Bytes2MotionData_Body(byte[] bytes, ref MocapDefinitions.RecvMotionData motionData)
         {
             int offset = 7;
             // 是否有数据更新
@@ -347,7 +346,7 @@ namespace ZenvoNex
             offset += 23 * 3 * 2;
 
             // zupt结果
-            motionData.zuptResult = (par.enum_ZuptResult)bytes[offset];
+            motionData.zuptResult = (MocapDefinitions.enum_ZuptResult)bytes[offset];
         }
 
         /**
@@ -356,7 +355,7 @@ namespace ZenvoNex
          *        motionData
          * @return none
          */
-        private static void Bytes2MotionData_Hand(byte[] bytes, ref int offset, ref par.RecvMotionData motionData)
+        private static void Bytes2MotionData_Hand(byte[] bytes, ref int offset, ref MocapDefinitions.RecvMotionData motionData)
         {
             // 数据源
 
