@@ -35,8 +35,8 @@ namespace ZenvoNex
         }
 
 
-        private object obj1 = new object();
-        private object obj2 = new object();
+        private object sendLock = new object();
+        private object receiveLock = new object();
 
         public AsyncUdpClass()
         {
@@ -130,7 +130,7 @@ namespace ZenvoNex
 
             // Sends are serialized because each one replaces sendDone. Send returns only after
             // SendCallback has fired, with whether EndSend completed the send.
-            lock (obj1)
+            lock (sendLock)
             {
                 sendDoneInitial();
                 isSendOk = false;
@@ -208,7 +208,7 @@ namespace ZenvoNex
 
         private void ReceiveCallback(IAsyncResult iar)
         {
-            UdpState udpClient1 = iar.AsyncState as UdpState;
+            UdpState udpState = iar.AsyncState as UdpState;
             if (iar.IsCompleted)
             {
                 byte[] receiveBytes;
@@ -216,7 +216,7 @@ namespace ZenvoNex
                 {
                     // EndReceive overwrites ipEndPoint_Dst with the sender's address, and that
                     // endpoint is what the listener receives.
-                    receiveBytes = udpClient1.udpClient.EndReceive(iar, ref this.UDP.ipEndPoint_Dst);
+                    receiveBytes = udpState.udpClient.EndReceive(iar, ref this.UDP.ipEndPoint_Dst);
                 }
                 catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
                 {
@@ -228,7 +228,7 @@ namespace ZenvoNex
 
                 // The listener runs on the callback thread. The next receive starts only after it
                 // returns, so a slow listener delays receiving.
-                lock (obj2)
+                lock (receiveLock)
                 {
                     if (ByteReceived != null)
                     {
@@ -263,14 +263,14 @@ namespace ZenvoNex
             List<IPAddress> ip_wifiList = new List<IPAddress>();
             List<IPAddress> ip_ethernetList = new List<IPAddress>();
             List<IPAddress> ip_otherList = new List<IPAddress>();
-            String NciName = "";
+            String nicName = "";
 
             NetworkInterface[] all = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface NIC in all)
             {
                 if (NIC.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 {
-                    NciName = NIC.Name;
+                    nicName = NIC.Name;
                     OperationalStatus status = NIC.OperationalStatus;
 
                     if (status == OperationalStatus.Up || status == OperationalStatus.Unknown)
@@ -283,11 +283,11 @@ namespace ZenvoNex
                                 // Grouping goes by adapter name, matched by substring, so
                                 // "Ethernet 2" also counts as wired. Loopback adapters are
                                 // skipped, and adapters whose status is Unknown are kept.
-                                if (NciName.Contains("WLAN"))
+                                if (nicName.Contains("WLAN"))
                                 {
                                     ip_wifiList.Add(ip.Address);
                                 }
-                                else if (NciName.Contains("以太网") || NciName.Contains("Ethernet"))
+                                else if (nicName.Contains("以太网") || nicName.Contains("Ethernet"))
                                 {
                                     ip_ethernetList.Add(ip.Address);
                                 }

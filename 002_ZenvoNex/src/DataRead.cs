@@ -12,12 +12,12 @@ namespace ZenvoNex
         #region------------------Data members------------------
         #region------------Projected variables/values------------
         /// <summary>
-        /// The number of nodes of PrisaLix body model. Every node contains its posiotion and quaternion.
+        /// The number of nodes of PrisaLix body model. Every node contains its position and quaternion.
         /// </summary>
         public const int NODES_BODY = 23;
 
         /// <summary>
-        /// The number of nodes of PrisaLix hand model. Every node contains its posiotion and quaternion.
+        /// The number of nodes of PrisaLix hand model. Every node contains its position and quaternion.
         /// </summary>
         public const int NODES_HAND = 20;
 
@@ -93,12 +93,12 @@ namespace ZenvoNex
         private CRecvInfo __RecvInfo = new CRecvInfo();
         
         private AsyncUdpClass __udp = new AsyncUdpClass();
-        private object __lock1 = new object();
+        private object __lockRecvInfo = new object();
 
         private MocapDefinitions.MotionData __MotionData_body = new MocapDefinitions.MotionData(NODES_BODY);
         private MocapDefinitions.MotionData __MotionData_rHand = new MocapDefinitions.MotionData(NODES_HAND);
         private MocapDefinitions.MotionData __MotionData_lHand = new MocapDefinitions.MotionData(NODES_HAND);
-        private object __lock2 = new object();
+        private object __lockMotionData = new object();
 
         #endregion-----
 
@@ -395,12 +395,12 @@ namespace ZenvoNex
             return AsyncUdpClass.GetLocalIP();
         }
         /// <summary>
-        /// Each output is replaced by a copy taken under __lock2, so the caller can keep it while
-        /// newer frames arrive.
+        /// Each output is replaced by a copy taken under __lockMotionData, so the caller can keep it
+        /// while newer frames arrive.
         /// </summary>
         public void GetMotionData(ref _MotionData_ md_b, ref _MotionData_ md_rh, ref _MotionData_ md_lh)
         {
-            lock (__lock2)
+            lock (__lockMotionData)
             {
                 DataTransform_ToOut(__MotionData_body, ref md_b);
                 DataTransform_ToOut(__MotionData_rHand, ref md_rh);
@@ -428,7 +428,7 @@ namespace ZenvoNex
 
             if (recvLen > 0)
             {
-                lock (__lock1)
+                lock (__lockRecvInfo)
                 {
                     __RecvInfo.recvBytesLen = recvLen;
                     myFunc.Copy(ref __RecvInfo.recvBytes, recvBuffer, recvLen);
@@ -459,15 +459,15 @@ namespace ZenvoNex
                         {
                             Thread.Sleep(1);
                             // This flag is read outside the lock as a cheap poll; the copy and
-                            // reset happen under __lock1 so OnRecv cannot write the buffer
+                            // reset happen under __lockRecvInfo so OnRecv cannot write the buffer
                             // mid-copy.
                             if (__RecvInfo.isUpdate )
                             {
                                
-                                lock (__lock1)
+                                lock (__lockRecvInfo)
                                 {
                                     // The buffer is cloned so parsing can run without holding
-                                    // __lock1 and blocking the receive callback.
+                                    // __lockRecvInfo and blocking the receive callback.
                                     recvInfo = myFunc.Clone(__RecvInfo);
                                     __RecvInfo.isUpdate = false;    
                                 }
@@ -493,10 +493,10 @@ namespace ZenvoNex
                                                            __InitialInfo.worldSpace_use,
                                                            __InitialInfo.face2Axis_use);
                                     }
-                                    // Results are swapped in under __lock2 so GetMotionData always
-                                    // sees whole frames; a part whose isUpdate is false keeps its
-                                    // previous frame.
-                                    lock (__lock2)
+                                    // Results are swapped in under __lockMotionData so GetMotionData
+                                    // always sees whole frames; a part whose isUpdate is false keeps
+                                    // its previous frame.
+                                    lock (__lockMotionData)
                                     {
                                         if (rmd_b.isUpdate)
                                         {
