@@ -526,41 +526,41 @@ namespace ZenvoNex
         int Judgement(byte[] recvBytes)
         {
             int recvLen = recvBytes.Length;
-            if (recvLen > 3)
+            if (recvLen > (int)PktInfo.enum_Packet.PKT_INDEX_LENL)
             {
                 // The length field is bytes 2..3 big-endian plus 6 framing bytes; e.g. 0x00,0x10
                 // gives 16 + 6 = 22 bytes in the packet. The cast to ushort keeps the result
                 // within 0..65535+6 truncated to 16 bits.
-                recvLen = (ushort)((recvBytes[2] << 8 | recvBytes[3]) + 6);
-                // A packet shorter than 9 bytes cannot hold the header, command byte and trailer,
-                // and a datagram shorter than its declared length is dropped rather than read past
-                // its end.
-                if (recvBytes.Length >= recvLen && recvLen >= 9)
+                recvLen = (ushort)((recvBytes[(int)PktInfo.enum_Packet.PKT_INDEX_LENH] << 8 | recvBytes[(int)PktInfo.enum_Packet.PKT_INDEX_LENL]) + 6);
+                // A packet shorter than PKT_LEN_MIN cannot hold the header, command byte and
+                // trailer, and a datagram shorter than its declared length is dropped rather than
+                // read past its end.
+                if (recvBytes.Length >= recvLen && recvLen >= (int)PktInfo.enum_Packet.PKT_LEN_MIN)
                 {
-                    // Byte 0 must be 250 and the byte before the last must be 251; byte 4 must
-                    // match the data source this instance connected with, so packets for another
-                    // source return 0.
-                    if (recvBytes[0] == 250
-                        && recvBytes[recvLen - 2] == 251
-                        && recvBytes[5] == 3
-                        && recvBytes[4] == (byte)__dataSource
+                    // Byte 0 must be PKT_HEAD and the byte before the last PKT_TAIL; the data
+                    // source byte must match the source this instance connected with, so packets
+                    // for another source return 0.
+                    if (recvBytes[0] == (byte)PktInfo.enum_Packet.PKT_HEAD
+                        && recvBytes[recvLen - 2] == (byte)PktInfo.enum_Packet.PKT_TAIL
+                        && recvBytes[(int)PktInfo.enum_Packet.PKT_INDEX_DATATYPE] == (byte)PktInfo.enum_DataType.DT_Motion
+                        && recvBytes[(int)PktInfo.enum_Packet.PKT_INDEX_DATASOURCE] == (byte)__dataSource
                         )
                     {
-                        // Command 160 carries the initial position and is consumed here, so it
-                        // returns 0; only command 162 (motion data) returns a positive length to
-                        // the caller.
-                        if (recvBytes[6] == 160)
+                        // CMD_CONNECT carries the initial position and is consumed here, so it
+                        // returns 0; only CMD_DATA (motion data) returns a positive length to the
+                        // caller.
+                        if (recvBytes[(int)PktInfo.enum_Packet.PKT_INDEX_CMD] == (byte)PktInfo.enum_CMD.CMD_CONNECT)
                         {
                             // The payload spans bytes 7 up to recvLen - 2 exclusive of the two
                             // trailing bytes, giving recvLen - 9 bytes; e.g. recvLen 22 gives 13
                             // payload bytes at indexes 7..19.
-                            int dataLen = recvLen - 9;
-                            for (int i = 7; i < dataLen + 7; i++)
+                            int dataLen = recvLen - (int)PktInfo.enum_Packet.PKT_LEN_MIN;
+                            for (int i = (int)PktInfo.enum_Packet.PKT_INDEX_ENCRYPTSTART; i < dataLen + (int)PktInfo.enum_Packet.PKT_INDEX_ENCRYPTSTART; i++)
                             {
                                 // Each payload byte is XORed in place with a value derived from
                                 // its index and the payload length, so the caller's buffer is
                                 // modified and the same packet must not be passed through twice.
-                                recvBytes[i] = (byte)(recvBytes[i] ^ (byte)(4 * i * i + 9 * i + dataLen));
+                                recvBytes[i] = (byte)(recvBytes[i] ^ (4 * i * i + 9 * i + dataLen));
                             }
                             PktInfo.Bytes2InitialPosition(recvBytes,
                                 ref __InitialInfo.InitialPositionBody_Recv_Geo,
@@ -572,7 +572,7 @@ namespace ZenvoNex
                             // DataProcessing exists.
                             SendRequestMotionDataCommand(__dataSource);
                         }
-                        else if (recvBytes[6] == 162)
+                        else if (recvBytes[(int)PktInfo.enum_Packet.PKT_INDEX_CMD] == (byte)PktInfo.enum_CMD.CMD_DATA)
                         {
                             return recvLen;
                         }

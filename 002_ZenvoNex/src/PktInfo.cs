@@ -192,40 +192,40 @@ namespace ZenvoNex
             // 判断是否为initialPosition数据
             if (bytes == null || bytes.Length < (int)enum_Packet.PKT_LEN_MIN) return false;
             // Initial positions arrive in the reply to CMD_CONNECT, not in data packets.
-            if (bytes[6] != ((byte)enum_CMD.CMD_CONNECT)) return false;
-            if (bytes[4] == ((byte)enum_DataSource.DS_Body))
+            if (bytes[(int)enum_Packet.PKT_INDEX_CMD] != (byte)enum_CMD.CMD_CONNECT) return false;
+            if (bytes[(int)enum_Packet.PKT_INDEX_DATASOURCE] == (byte)enum_DataSource.DS_Body)
             {
                 // The declared length is big-endian from bytes 2 and 3.
-                if (((ushort)((bytes[2] << 8) | bytes[3])) < 138) return false;
+                if ((bytes[(int)enum_Packet.PKT_INDEX_LENH] << 8 | bytes[(int)enum_Packet.PKT_INDEX_LENL]) < 138) return false;
                 // 7 + 23 * 3 * 2 = 145 bytes are needed to read every body position.
-                if (bytes.Length < 7 + (((byte)_BodyNodes_.BN_LeftHand + 1) * 3 * 2)) return false;
-                int index = 7;
+                if (bytes.Length < (int)enum_Packet.PKT_INDEX_ENCRYPTSTART + (((byte)_BodyNodes_.BN_LeftHand + 1) * 3 * 2)) return false;
+                int index = (int)enum_Packet.PKT_INDEX_ENCRYPTSTART;
                 for (int i = 0; i < ((byte)_BodyNodes_.BN_LeftHand + 1); i++)
                 {
                     // Each node takes 6 bytes, X, Y and Z as big-endian shorts; the cast to short
                     // makes values of 0x8000 and above negative.
-                    initialPosition_body[i][0] = ((short)(((int)bytes[index + i * 3 * 2 + 0 * 2]) << 8 | ((int)(bytes[index + i * 3 * 2 + 0 * 2 + 1])))) * struct_DC.DC_POSITION;
-                    initialPosition_body[i][1] = ((short)(((int)bytes[index + i * 3 * 2 + 1 * 2]) << 8 | ((int)(bytes[index + i * 3 * 2 + 1 * 2 + 1])))) * struct_DC.DC_POSITION;
-                    initialPosition_body[i][2] = ((short)(((int)bytes[index + i * 3 * 2 + 2 * 2]) << 8 | ((int)(bytes[index + i * 3 * 2 + 2 * 2 + 1])))) * struct_DC.DC_POSITION;
+                    initialPosition_body[i][0] = ((short)(bytes[index + i * 3 * 2 + 0 * 2] << 8 | bytes[index + i * 3 * 2 + 0 * 2 + 1])) * struct_DC.DC_POSITION;
+                    initialPosition_body[i][1] = ((short)(bytes[index + i * 3 * 2 + 1 * 2] << 8 | bytes[index + i * 3 * 2 + 1 * 2 + 1])) * struct_DC.DC_POSITION;
+                    initialPosition_body[i][2] = ((short)(bytes[index + i * 3 * 2 + 2 * 2] << 8 | bytes[index + i * 3 * 2 + 2 * 2 + 1])) * struct_DC.DC_POSITION;
                 }
             }
-            else if (bytes[4] == ((byte)enum_DataSource.DS_Hands))
+            else if (bytes[(int)enum_Packet.PKT_INDEX_DATASOURCE] == (byte)enum_DataSource.DS_Hands)
             {
-                if (((ushort)((bytes[2] << 8) | bytes[3])) < 138) return false;
+                if ((bytes[(int)enum_Packet.PKT_INDEX_LENH] << 8 | bytes[(int)enum_Packet.PKT_INDEX_LENL]) < 138) return false;
                 // 7 + 120 + 120 = 247 bytes are needed; the right hand comes first, then the left
                 // hand at offset 127.
-                if (bytes.Length < 7 + 20 * 6 + (((byte)_HandNodes_.HN_PinkyFinger3 + 1) * 3 * 2)) return false;
-                int index = 7;
+                if (bytes.Length < (int)enum_Packet.PKT_INDEX_ENCRYPTSTART + MocapDefinitions.NODES_HAND * 6 + (((byte)_HandNodes_.HN_PinkyFinger3 + 1) * 3 * 2)) return false;
+                int index = (int)enum_Packet.PKT_INDEX_ENCRYPTSTART;
                 int rIndex = index;
-                int lIndex = index + 20 * 6;
+                int lIndex = index + MocapDefinitions.NODES_HAND * 6;
                 for (int i = 0; i < ((byte)_HandNodes_.HN_PinkyFinger3) + 1; i++)
                 {
-                    initialPosition_rHand[i][0] = ((short)(((int)bytes[rIndex + i * 3 * 2 + 0 * 2]) << 8 | ((int)(bytes[rIndex + i * 3 * 2 + 0 * 2 + 1])))) * struct_DC.DC_POSITION;
-                    initialPosition_rHand[i][1] = ((short)(((int)bytes[rIndex + i * 3 * 2 + 1 * 2]) << 8 | ((int)(bytes[rIndex + i * 3 * 2 + 1 * 2 + 1])))) * struct_DC.DC_POSITION;
-                    initialPosition_rHand[i][2] = ((short)(((int)bytes[rIndex + i * 3 * 2 + 2 * 2]) << 8 | ((int)(bytes[rIndex + i * 3 * 2 + 2 * 2 + 1])))) * struct_DC.DC_POSITION;
-                    initialPosition_lHand[i][0] = ((short)(((int)bytes[lIndex + i * 3 * 2 + 0 * 2]) << 8 | ((int)(bytes[lIndex + i * 3 * 2 + 0 * 2 + 1])))) * struct_DC.DC_POSITION;
-                    initialPosition_lHand[i][1] = ((short)(((int)bytes[lIndex + i * 3 * 2 + 1 * 2]) << 8 | ((int)(bytes[lIndex + i * 3 * 2 + 1 * 2 + 1])))) * struct_DC.DC_POSITION;
-                    initialPosition_lHand[i][2] = ((short)(((int)bytes[lIndex + i * 3 * 2 + 2 * 2]) << 8 | ((int)(bytes[lIndex + i * 3 * 2 + 2 * 2 + 1])))) * struct_DC.DC_POSITION;
+                    initialPosition_rHand[i][0] = ((short)(bytes[rIndex + i * 3 * 2 + 0 * 2] << 8 | bytes[rIndex + i * 3 * 2 + 0 * 2 + 1])) * struct_DC.DC_POSITION;
+                    initialPosition_rHand[i][1] = ((short)(bytes[rIndex + i * 3 * 2 + 1 * 2] << 8 | bytes[rIndex + i * 3 * 2 + 1 * 2 + 1])) * struct_DC.DC_POSITION;
+                    initialPosition_rHand[i][2] = ((short)(bytes[rIndex + i * 3 * 2 + 2 * 2] << 8 | bytes[rIndex + i * 3 * 2 + 2 * 2 + 1])) * struct_DC.DC_POSITION;
+                    initialPosition_lHand[i][0] = ((short)(bytes[lIndex + i * 3 * 2 + 0 * 2] << 8 | bytes[lIndex + i * 3 * 2 + 0 * 2 + 1])) * struct_DC.DC_POSITION;
+                    initialPosition_lHand[i][1] = ((short)(bytes[lIndex + i * 3 * 2 + 1 * 2] << 8 | bytes[lIndex + i * 3 * 2 + 1 * 2 + 1])) * struct_DC.DC_POSITION;
+                    initialPosition_lHand[i][2] = ((short)(bytes[lIndex + i * 3 * 2 + 2 * 2] << 8 | bytes[lIndex + i * 3 * 2 + 2 * 2 + 1])) * struct_DC.DC_POSITION;
                 }
             }
             else
@@ -251,7 +251,7 @@ namespace ZenvoNex
             {
                 return false;
             }
-            if (bytes[6] != ((byte)enum_CMD.CMD_DATA) || bytes[5] != ((byte)enum_DataType.DT_Motion))
+            if (bytes[(int)enum_Packet.PKT_INDEX_CMD] != (byte)enum_CMD.CMD_DATA || bytes[(int)enum_Packet.PKT_INDEX_DATATYPE] != (byte)enum_DataType.DT_Motion)
             {
                 return false;
             }
@@ -260,18 +260,18 @@ namespace ZenvoNex
             motionData_b.isUpdate = false;
             motionData_rh.isUpdate = false;
             motionData_lh.isUpdate = false;
-            if (bytes[4] == ((byte)enum_DataSource.DS_Body))
+            if (bytes[(int)enum_Packet.PKT_INDEX_DATASOURCE] == (byte)enum_DataSource.DS_Body)
             {
-                if (((ushort)(bytes[2] << 8 | bytes[3])) < 184) return false;
+                if ((bytes[(int)enum_Packet.PKT_INDEX_LENH] << 8 | bytes[(int)enum_Packet.PKT_INDEX_LENL]) < 184) return false;
                 // The minimum is 7 + 4 + 23 + 184 + 138 + 1 = 357 bytes, covering every field read
                 // by Bytes2MotionData_Body.
-                if (bytes.Length < 7 + 4 + 23 + 23 * 4 * 2 + 23 * 3 * 2 + 1) return false;
+                if (bytes.Length < 7 + 4 + MocapDefinitions.NODES_BODY + MocapDefinitions.NODES_BODY * 4 * 2 + MocapDefinitions.NODES_BODY * 3 * 2 + 1) return false;
 
                 Bytes2MotionData_Body(bytes, ref motionData_b);
             }
-            else if (bytes[4] == ((byte)enum_DataSource.DS_Hands))
+            else if (bytes[(int)enum_Packet.PKT_INDEX_DATASOURCE] == (byte)enum_DataSource.DS_Hands)
             {
-                if (((ushort)(bytes[2] << 8 | bytes[3])) < 160) return false;
+                if ((bytes[(int)enum_Packet.PKT_INDEX_LENH] << 8 | bytes[(int)enum_Packet.PKT_INDEX_LENL]) < 160) return false;
 
                 // Both hands are parsed one after the other from a shared offset, so the left hand
                 // begins wherever the right hand finished.
@@ -317,33 +317,33 @@ namespace ZenvoNex
             offset++;
 
             // 传感器状态
-            for (int i = 0; i < 23; i++)
+            for (int i = 0; i < MocapDefinitions.NODES_BODY; i++)
             {
                 // There is one state byte per body node, in _BodyNodes_ order.
                 motionData.sensorState[i] = (_SensorState_)bytes[offset + i];
             }
-            offset += 23;
+            offset += MocapDefinitions.NODES_BODY;
 
-            // 23
-            for (int i = 0; i < 23; i++)
+            // 四元数
+            for (int i = 0; i < MocapDefinitions.NODES_BODY; i++)
             {
                 for (int j = 0; j < 4; j++)
                 {
                     //q(short) >> (w(0), x(1), y(2), z(3))
-                    motionData.quat_nb[i][j] = ((short)(((int)bytes[offset + i * 8 + j * 2]) << 8 | ((int)(bytes[offset + i * 8 + j * 2 + 1])))) * struct_DC.DC_QUAT;
+                    motionData.quat_nb[i][j] = ((short)(bytes[offset + i * 8 + j * 2] << 8 | bytes[offset + i * 8 + j * 2 + 1])) * struct_DC.DC_QUAT;
                 }
             }
-            offset += 23 * 4 * 2;
+            offset += MocapDefinitions.NODES_BODY * 4 * 2;
 
-            //root
-            for (int i = 0; i < 23; i++)
+            // 位移
+            for (int i = 0; i < MocapDefinitions.NODES_BODY; i++)
             {
                 for (int j = 0; j < 3; j++)
                 {
-                    motionData.position[i][j] = ((short)(((int)bytes[offset + i * 3 * 2 + j * 2]) << 8 | ((int)(bytes[offset + i * 3 * 2 + j * 2 + 1])))) * struct_DC.DC_POSITION;
+                    motionData.position[i][j] = ((short)(bytes[offset + i * 3 * 2 + j * 2] << 8 | bytes[offset + i * 3 * 2 + j * 2 + 1])) * struct_DC.DC_POSITION;
                 }
             }
-            offset += 23 * 3 * 2;
+            offset += MocapDefinitions.NODES_BODY * 3 * 2;
 
             // zupt结果
             motionData.zuptResult = (MocapDefinitions.enum_ZuptResult)bytes[offset];
@@ -384,7 +384,7 @@ namespace ZenvoNex
             }
             // The 304-byte hand block must fit; otherwise the offset jumps to the end, so the next
             // hand is marked not updated.
-            if (bytes.Length < offset + 1 + 3 + 20 + 20 * 4 * 2 + 20 * 3 * 2)
+            if (bytes.Length < offset + 1 + 3 + MocapDefinitions.NODES_HAND + MocapDefinitions.NODES_HAND * 4 * 2 + MocapDefinitions.NODES_HAND * 3 * 2)
             {
                 motionData.isUpdate = false;
                 offset = bytes.Length;
@@ -402,30 +402,30 @@ namespace ZenvoNex
             offset = offset + 1;
 
             // 传感器状态
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < MocapDefinitions.NODES_HAND; i++)
             {
                 motionData.sensorState[i] = (_SensorState_)bytes[offset + i];
             }
-            offset = offset + 20;
+            offset = offset + MocapDefinitions.NODES_HAND;
 
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < MocapDefinitions.NODES_HAND; i++)
             {
                 for (int j = 0; j < 4; j++)
                 {
                     //q(short) >> (w(0), x(1), y(2), z(3))
-                    motionData.quat_nb[i][j] = ((short)(((int)bytes[offset + i * 8 + j * 2]) << 8 | ((int)(bytes[offset + i * 8 + j * 2 + 1])))) * struct_DC.DC_QUAT;
+                    motionData.quat_nb[i][j] = ((short)(bytes[offset + i * 8 + j * 2] << 8 | bytes[offset + i * 8 + j * 2 + 1])) * struct_DC.DC_QUAT;
                 }
             }
-            offset = offset + 20 * 4 * 2;
+            offset = offset + MocapDefinitions.NODES_HAND * 4 * 2;
 
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < MocapDefinitions.NODES_HAND; i++)
             {
                 for (int j = 0; j < 3; j++)
                 {
-                    motionData.position[i][j] = ((short)(((int)bytes[offset + i * 3 * 2 + j * 2]) << 8 | ((int)(bytes[offset + i * 3 * 2 + j * 2 + 1])))) * struct_DC.DC_POSITION;
+                    motionData.position[i][j] = ((short)(bytes[offset + i * 3 * 2 + j * 2] << 8 | bytes[offset + i * 3 * 2 + j * 2 + 1])) * struct_DC.DC_POSITION;
                 }
             }
-            offset = offset + 20 * 3 * 2;
+            offset = offset + MocapDefinitions.NODES_HAND * 3 * 2;
         }
     }
 }

@@ -82,7 +82,7 @@ namespace ZenvoNex
             byte add = 0;
             for (int i = 0; i < length; ++i)
             {
-                add += (byte)bytes[i + offset];
+                add += bytes[i + offset];
             }
 
             return add;
