@@ -255,9 +255,9 @@ namespace ZenvoNex
                         int constAxis = 0;
                         // The axis with the largest spread between hand nodes 8 and 11 is taken as
                         // the mirror axis; ties favour the lower axis index.
-                        double axis_0 = Math.Abs(initialPosition_lHand[8][0] - initialPosition_lHand[11][0]);
-                        double axis_1 = Math.Abs(initialPosition_lHand[8][1] - initialPosition_lHand[11][1]);
-                        double axis_2 = Math.Abs(initialPosition_lHand[8][2] - initialPosition_lHand[11][2]);
+                        double axis_0 = Math.Abs(initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger][0] - initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger3][0]);
+                        double axis_1 = Math.Abs(initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger][1] - initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger3][1]);
+                        double axis_2 = Math.Abs(initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger][2] - initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger3][2]);
                         if (axis_0 < axis_1)
                         {
                             constAxis = 1;
@@ -288,7 +288,7 @@ namespace ZenvoNex
                                     // Along the mirror axis each node is reflected through hand
                                     // node 0; e.g. node 0 at 5 and node i at 7 gives 2*5 - 7 = 3.
                                     // The other two coordinates are copied unchanged.
-                                    initialPosition_rHand[i][j] = 2f * initialPosition_lHand[0][j] - initialPosition_lHand[i][j];
+                                    initialPosition_rHand[i][j] = 2f * initialPosition_lHand[(int)_HandNodes_.HN_Hand][j] - initialPosition_lHand[i][j];
                                 }
                             }
                         }
@@ -297,9 +297,9 @@ namespace ZenvoNex
                     else if (initialPosition_lHand == null)
                     {
                         int constAxis = 0;
-                        double axis_0 = Math.Abs(initialPosition_rHand[8][0] - initialPosition_rHand[11][0]);
-                        double axis_1 = Math.Abs(initialPosition_rHand[8][1] - initialPosition_rHand[11][1]);
-                        double axis_2 = Math.Abs(initialPosition_rHand[8][2] - initialPosition_rHand[11][2]);
+                        double axis_0 = Math.Abs(initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger][0] - initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger3][0]);
+                        double axis_1 = Math.Abs(initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger][1] - initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger3][1]);
+                        double axis_2 = Math.Abs(initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger][2] - initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger3][2]);
                         if (axis_0 < axis_1)
                         {
                             constAxis = 1;
@@ -327,7 +327,7 @@ namespace ZenvoNex
                                 }
                                 else
                                 {
-                                    initialPosition_lHand[i][j] = 2f * initialPosition_rHand[0][j] - initialPosition_rHand[i][j];
+                                    initialPosition_lHand[i][j] = 2f * initialPosition_rHand[(int)_HandNodes_.HN_Hand][j] - initialPosition_rHand[i][j];
                                 }
                             }
                         }
@@ -602,18 +602,18 @@ namespace ZenvoNex
                     // The scale reference is the vertical (index 2) distance between body nodes 0
                     // and 4 in the server's initial pose; below 0.00001 the ratio stays 1 to avoid
                     // dividing by near zero, and so it does while the user has set no body pose.
-                    double authorityLen = Math.Abs(__InitialInfo.InitialPositionBody_Recv_Geo[0][2] - __InitialInfo.InitialPositionBody_Recv_Geo[4][2]);
+                    double authorityLen = Math.Abs(__InitialInfo.InitialPositionBody_Recv_Geo[(int)_BodyNodes_.BN_Hips][2] - __InitialInfo.InitialPositionBody_Recv_Geo[(int)_BodyNodes_.BN_RightToe][2]);
                     if (authorityLen > 0.00001 && __InitialInfo.modelType == enum_ModelType.NUT_BODY)
                     {
                         // Ratio is the same distance in the user's pose over the server's; e.g.
                         // 0.9 / 1.0 = 0.9 scales the root position by 0.9. Only node 0 (the root)
                         // is scaled.
-                        ratio = Math.Abs(__InitialInfo.InitialPositionBody_Input_Geo[0][2] - __InitialInfo.InitialPositionBody_Input_Geo[4][2])
+                        ratio = Math.Abs(__InitialInfo.InitialPositionBody_Input_Geo[(int)_BodyNodes_.BN_Hips][2] - __InitialInfo.InitialPositionBody_Input_Geo[(int)_BodyNodes_.BN_RightToe][2])
                                     / authorityLen;
                     }
                     for (int i = 0; i < 3; i++)
                     {
-                        rmd_b.position[0][i] = ratio * rmd_b.position[0][i];
+                        rmd_b.position[(int)_BodyNodes_.BN_Hips][i] = ratio * rmd_b.position[(int)_BodyNodes_.BN_Hips][i];
                     }
                 }
                 // Hands are attached to the body only inside the body-update branch, so a frame
@@ -623,9 +623,9 @@ namespace ZenvoNex
                     // The right hand is translated so its node 0 sits on body node 18; e.g. body
                     // node 18 at (1,2,3) and hand node 0 at (0,0,1) shifts every hand node by
                     // (1,2,2).
-                    double[] wrist = { rmd_b.position[18][0] - rmd_rh.position[0][0], 
-                                       rmd_b.position[18][1] - rmd_rh.position[0][1], 
-                                       rmd_b.position[18][2] - rmd_rh.position[0][2] };
+                    double[] wrist = { rmd_b.position[(int)_BodyNodes_.BN_RightHand][0] - rmd_rh.position[(int)_HandNodes_.HN_Hand][0], 
+                                       rmd_b.position[(int)_BodyNodes_.BN_RightHand][1] - rmd_rh.position[(int)_HandNodes_.HN_Hand][1], 
+                                       rmd_b.position[(int)_BodyNodes_.BN_RightHand][2] - rmd_rh.position[(int)_HandNodes_.HN_Hand][2] };
                     for (int i = 0; i < NODES_HAND; i++)
                     {
                         for (int j = 0; j < 3; j++)
@@ -638,9 +638,9 @@ namespace ZenvoNex
                 if (rmd_lh.isUpdate)
                 {
                     // The left hand is attached the same way at body node 22.
-                    double[] wrist = { rmd_b.position[22][0] - rmd_lh.position[0][0], 
-                                       rmd_b.position[22][1] - rmd_lh.position[0][1], 
-                                       rmd_b.position[22][2] - rmd_lh.position[0][2] };
+                    double[] wrist = { rmd_b.position[(int)_BodyNodes_.BN_LeftHand][0] - rmd_lh.position[(int)_HandNodes_.HN_Hand][0], 
+                                       rmd_b.position[(int)_BodyNodes_.BN_LeftHand][1] - rmd_lh.position[(int)_HandNodes_.HN_Hand][1], 
+                                       rmd_b.position[(int)_BodyNodes_.BN_LeftHand][2] - rmd_lh.position[(int)_HandNodes_.HN_Hand][2] };
                     for (int i = 0; i < NODES_HAND; i++)
                     {
                         for (int j = 0; j < 3; j++)
@@ -755,9 +755,9 @@ namespace ZenvoNex
             if (worldSpace == _WorldSpace_.WS_Unity)
             {
                 // Unity's horizontal plane is x and z; the UE4 branch below uses x and y instead.
-                if (Math.Abs(initial_Body[4][0] - initial_Body[3][0]) > Math.Abs(initial_Body[4][2] - initial_Body[3][2]))
+                if (Math.Abs(initial_Body[(int)_BodyNodes_.BN_RightToe][0] - initial_Body[(int)_BodyNodes_.BN_RightFoot][0]) > Math.Abs(initial_Body[(int)_BodyNodes_.BN_RightToe][2] - initial_Body[(int)_BodyNodes_.BN_RightFoot][2]))
                 {
-                    if (initial_Body[4][0] > initial_Body[3][0])
+                    if (initial_Body[(int)_BodyNodes_.BN_RightToe][0] > initial_Body[(int)_BodyNodes_.BN_RightFoot][0])
                     {
                         face2Axis_out = SpaceChange.enum_Face2Axis.FACE_PX;
                     }
@@ -768,7 +768,7 @@ namespace ZenvoNex
                 }
                 else
                 {
-                    if (initial_Body[4][2] > initial_Body[3][2])
+                    if (initial_Body[(int)_BodyNodes_.BN_RightToe][2] > initial_Body[(int)_BodyNodes_.BN_RightFoot][2])
                     {
                         face2Axis_out = SpaceChange.enum_Face2Axis.FACE_PZ;
                     }
@@ -780,9 +780,9 @@ namespace ZenvoNex
             }
             else if (worldSpace == _WorldSpace_.WS_UE4)
             {
-                if (Math.Abs(initial_Body[4][0] - initial_Body[3][0]) > Math.Abs(initial_Body[4][1] - initial_Body[3][1]))
+                if (Math.Abs(initial_Body[(int)_BodyNodes_.BN_RightToe][0] - initial_Body[(int)_BodyNodes_.BN_RightFoot][0]) > Math.Abs(initial_Body[(int)_BodyNodes_.BN_RightToe][1] - initial_Body[(int)_BodyNodes_.BN_RightFoot][1]))
                 {
-                    if (initial_Body[4][0] > initial_Body[3][0])
+                    if (initial_Body[(int)_BodyNodes_.BN_RightToe][0] > initial_Body[(int)_BodyNodes_.BN_RightFoot][0])
                     {
                         face2Axis_out = SpaceChange.enum_Face2Axis.FACE_PX;
                     }
@@ -793,7 +793,7 @@ namespace ZenvoNex
                 }
                 else
                 {
-                    if (initial_Body[4][1] > initial_Body[3][1])
+                    if (initial_Body[(int)_BodyNodes_.BN_RightToe][1] > initial_Body[(int)_BodyNodes_.BN_RightFoot][1])
                     {
                         face2Axis_out = SpaceChange.enum_Face2Axis.FACE_PY;
                     }
@@ -838,9 +838,9 @@ namespace ZenvoNex
             {
                 SpaceChange.enum_Face2Axis face2Axis_rh = SpaceChange.enum_Face2Axis.FACE_PX;
                 SpaceChange.enum_Face2Axis face2Axis_lh = SpaceChange.enum_Face2Axis.FACE_PX;
-                if (Math.Abs(initial_rHand[11][0] - initial_rHand[9][0]) > Math.Abs(initial_rHand[11][2] - initial_rHand[9][2]))
+                if (Math.Abs(initial_rHand[(int)_HandNodes_.HN_MiddleFinger3][0] - initial_rHand[(int)_HandNodes_.HN_MiddleFinger1][0]) > Math.Abs(initial_rHand[(int)_HandNodes_.HN_MiddleFinger3][2] - initial_rHand[(int)_HandNodes_.HN_MiddleFinger1][2]))
                 {
-                    if (initial_rHand[11][0] > initial_rHand[9][0])
+                    if (initial_rHand[(int)_HandNodes_.HN_MiddleFinger3][0] > initial_rHand[(int)_HandNodes_.HN_MiddleFinger1][0])
                     {
                         face2Axis_rh = SpaceChange.enum_Face2Axis.FACE_PX;
                     }
@@ -851,7 +851,7 @@ namespace ZenvoNex
                 }
                 else
                 {
-                    if (initial_rHand[11][2] > initial_rHand[9][2])
+                    if (initial_rHand[(int)_HandNodes_.HN_MiddleFinger3][2] > initial_rHand[(int)_HandNodes_.HN_MiddleFinger1][2])
                     {
                         face2Axis_rh = SpaceChange.enum_Face2Axis.FACE_PZ;
                     }
@@ -861,9 +861,9 @@ namespace ZenvoNex
                     }
                 }
 
-                if (Math.Abs(initial_lHand[11][0] - initial_lHand[9][0]) > Math.Abs(initial_lHand[11][2] - initial_lHand[9][2]))
+                if (Math.Abs(initial_lHand[(int)_HandNodes_.HN_MiddleFinger3][0] - initial_lHand[(int)_HandNodes_.HN_MiddleFinger1][0]) > Math.Abs(initial_lHand[(int)_HandNodes_.HN_MiddleFinger3][2] - initial_lHand[(int)_HandNodes_.HN_MiddleFinger1][2]))
                 {
-                    if (initial_lHand[11][0] > initial_lHand[9][0])
+                    if (initial_lHand[(int)_HandNodes_.HN_MiddleFinger3][0] > initial_lHand[(int)_HandNodes_.HN_MiddleFinger1][0])
                     {
                         face2Axis_lh = SpaceChange.enum_Face2Axis.FACE_PX;
                     }
@@ -874,7 +874,7 @@ namespace ZenvoNex
                 }
                 else
                 {
-                    if (initial_lHand[11][2] > initial_lHand[9][2])
+                    if (initial_lHand[(int)_HandNodes_.HN_MiddleFinger3][2] > initial_lHand[(int)_HandNodes_.HN_MiddleFinger1][2])
                     {
                         face2Axis_lh = SpaceChange.enum_Face2Axis.FACE_PZ;
                     }
@@ -925,9 +925,9 @@ namespace ZenvoNex
             {
                 SpaceChange.enum_Face2Axis face2Axis_rh = SpaceChange.enum_Face2Axis.FACE_PX;
                 SpaceChange.enum_Face2Axis face2Axis_lh = SpaceChange.enum_Face2Axis.FACE_PX;
-                if (Math.Abs(initial_rHand[11][0] - initial_rHand[9][0]) > Math.Abs(initial_rHand[11][1] - initial_rHand[9][1]))
+                if (Math.Abs(initial_rHand[(int)_HandNodes_.HN_MiddleFinger3][0] - initial_rHand[(int)_HandNodes_.HN_MiddleFinger1][0]) > Math.Abs(initial_rHand[(int)_HandNodes_.HN_MiddleFinger3][1] - initial_rHand[(int)_HandNodes_.HN_MiddleFinger1][1]))
                 {
-                    if (initial_rHand[11][0] > initial_rHand[9][0])
+                    if (initial_rHand[(int)_HandNodes_.HN_MiddleFinger3][0] > initial_rHand[(int)_HandNodes_.HN_MiddleFinger1][0])
                     {
                         face2Axis_rh = SpaceChange.enum_Face2Axis.FACE_PX;
                     }
@@ -938,7 +938,7 @@ namespace ZenvoNex
                 }
                 else
                 {
-                    if (initial_rHand[11][1] > initial_rHand[9][1])
+                    if (initial_rHand[(int)_HandNodes_.HN_MiddleFinger3][1] > initial_rHand[(int)_HandNodes_.HN_MiddleFinger1][1])
                     {
                         face2Axis_rh = SpaceChange.enum_Face2Axis.FACE_PY;
                     }
@@ -948,9 +948,9 @@ namespace ZenvoNex
                     }
                 }
 
-                if (Math.Abs(initial_lHand[11][0] - initial_lHand[9][0]) > Math.Abs(initial_lHand[11][1] - initial_lHand[9][1]))
+                if (Math.Abs(initial_lHand[(int)_HandNodes_.HN_MiddleFinger3][0] - initial_lHand[(int)_HandNodes_.HN_MiddleFinger1][0]) > Math.Abs(initial_lHand[(int)_HandNodes_.HN_MiddleFinger3][1] - initial_lHand[(int)_HandNodes_.HN_MiddleFinger1][1]))
                 {
-                    if (initial_lHand[11][0] > initial_lHand[9][0])
+                    if (initial_lHand[(int)_HandNodes_.HN_MiddleFinger3][0] > initial_lHand[(int)_HandNodes_.HN_MiddleFinger1][0])
                     {
                         face2Axis_lh = SpaceChange.enum_Face2Axis.FACE_PX;
                     }
@@ -961,7 +961,7 @@ namespace ZenvoNex
                 }
                 else
                 {
-                    if (initial_lHand[11][1] > initial_lHand[9][1])
+                    if (initial_lHand[(int)_HandNodes_.HN_MiddleFinger3][1] > initial_lHand[(int)_HandNodes_.HN_MiddleFinger1][1])
                     {
                         face2Axis_lh = SpaceChange.enum_Face2Axis.FACE_PY;
                     }
