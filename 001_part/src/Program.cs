@@ -76,7 +76,7 @@ namespace 测试调用
             CosXml cosXml = new CosXmlServer(config, myCredentialProvider);
             PutObjectRequest putObjectRequest = new PutObjectRequest(host, cloudPath, localPath);
             // The request signature starts at the current time and stays valid for 600 seconds.
-            putObjectRequest.SetSign(TimeUtils.GetCurrentTime(TimeUnit.SECONDS), 600);
+            putObjectRequest.SetSign(TimeUtils.GetCurrentTime(TimeUnit.SECONDS), durationSecond);
             putObjectRequest.SetCosProgressCallback(delegate (long completed, long total) {
                 // Status 0 means uploading. For example, 512 of 2048 bytes gives progress 25.0.
                 model.status = 0;

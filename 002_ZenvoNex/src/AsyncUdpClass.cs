@@ -69,8 +69,7 @@ namespace ZenvoNex
             }
             catch (SocketException e)
             {
-                // 10013 is access denied and 10048 is address already in use.
-                if (e.ErrorCode == 10013 || e.ErrorCode == 10048)
+                if (e.SocketErrorCode == SocketError.AccessDenied || e.SocketErrorCode == SocketError.AddressAlreadyInUse)
                 {
                     Console.WriteLine("The local port is occupied！");
                 }
