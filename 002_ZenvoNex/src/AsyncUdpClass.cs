@@ -82,7 +82,7 @@ namespace ZenvoNex
             }
 
             // Placeholder that EndReceive fills in with each sender.
-            this.UDP.ipEndPoint_Dst = new IPEndPoint(IPAddress.Any, 0);
+            this.UDP.ipEndPoint_Remote = new IPEndPoint(IPAddress.Any, 0);
 
             //开启接收线程
             isOpen = StartRecvThread();
@@ -213,9 +213,9 @@ namespace ZenvoNex
                 byte[] receiveBytes;
                 try
                 {
-                    // EndReceive overwrites ipEndPoint_Dst with the sender's address, and that
+                    // EndReceive overwrites ipEndPoint_Remote with the sender's address, and that
                     // endpoint is what the listener receives.
-                    receiveBytes = udpState.udpClient.EndReceive(iar, ref this.UDP.ipEndPoint_Dst);
+                    receiveBytes = udpState.udpClient.EndReceive(iar, ref this.UDP.ipEndPoint_Remote);
                 }
                 catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
                 {
@@ -231,7 +231,7 @@ namespace ZenvoNex
                 {
                     if (ByteReceived != null)
                     {
-                        ByteReceived(this.UDP.ipEndPoint_Dst, receiveBytes);//触发接收到字符串事件
+                        ByteReceived(this.UDP.ipEndPoint_Remote, receiveBytes);//触发接收到字符串事件
                     }
                 }
 
@@ -335,7 +335,7 @@ namespace ZenvoNex
         {
             public UdpClient udpClient;
             public IPEndPoint ipEndPoint_Local;
-            public IPEndPoint ipEndPoint_Dst;
+            public IPEndPoint ipEndPoint_Remote;
             public const int BufferSize = 1024;        //缓冲区大小
             public int counter;
             public byte[] buffer = new byte[BufferSize];             //接收数据缓冲

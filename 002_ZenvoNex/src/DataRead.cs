@@ -252,7 +252,7 @@ namespace ZenvoNex
                     // least one of the two is non-null here because the model type is hands.
                     if (initialPosition_rHand == null)
                     {
-                        int constAxis = 0;
+                        int mirrorAxis = 0;
                         // The axis with the largest spread between hand nodes 8 and 11 is taken as
                         // the mirror axis; ties favour the lower axis index.
                         double axis_0 = Math.Abs(initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger][0] - initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger3][0]);
@@ -260,17 +260,17 @@ namespace ZenvoNex
                         double axis_2 = Math.Abs(initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger][2] - initialPosition_lHand[(int)_HandNodes_.HN_MiddleFinger3][2]);
                         if (axis_0 < axis_1)
                         {
-                            constAxis = 1;
+                            mirrorAxis = 1;
                             if (axis_1 < axis_2)
                             {
-                                constAxis = 2;
+                                mirrorAxis = 2;
                             }
                         }
                         else
                         {
                             if (axis_0 < axis_2)
                             {
-                                constAxis = 2;
+                                mirrorAxis = 2;
                             }
                         }
                         initialPosition_rHand = new float[NODES_HAND][];
@@ -279,7 +279,7 @@ namespace ZenvoNex
                             initialPosition_rHand[i] = new float[3];
                             for (int j = 0; j < 3; j++)
                             {
-                                if (j != constAxis)
+                                if (j != mirrorAxis)
                                 {
                                     initialPosition_rHand[i][j] = initialPosition_lHand[i][j];
                                 }
@@ -296,23 +296,23 @@ namespace ZenvoNex
                     }
                     else if (initialPosition_lHand == null)
                     {
-                        int constAxis = 0;
+                        int mirrorAxis = 0;
                         double axis_0 = Math.Abs(initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger][0] - initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger3][0]);
                         double axis_1 = Math.Abs(initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger][1] - initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger3][1]);
                         double axis_2 = Math.Abs(initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger][2] - initialPosition_rHand[(int)_HandNodes_.HN_MiddleFinger3][2]);
                         if (axis_0 < axis_1)
                         {
-                            constAxis = 1;
+                            mirrorAxis = 1;
                             if (axis_1 < axis_2)
                             {
-                                constAxis = 2;
+                                mirrorAxis = 2;
                             }
                         }
                         else
                         {
                             if (axis_0 < axis_2)
                             {
-                                constAxis = 2;
+                                mirrorAxis = 2;
                             }
                         }
                         initialPosition_lHand = new float[NODES_HAND][];
@@ -321,7 +321,7 @@ namespace ZenvoNex
                             initialPosition_lHand[i] = new float[3];
                             for (int j = 0; j < 3; j++)
                             {
-                                if (j != constAxis)
+                                if (j != mirrorAxis)
                                 {
                                     initialPosition_lHand[i][j] = initialPosition_rHand[i][j];
                                 }
